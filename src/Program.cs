@@ -137,6 +137,8 @@ namespace PAL6
             // Writing replaces the game's library in place; the copy made above is the only way to
             // restore it.
             assemblyDefinition.Write(file);
+            // Releases the backup, which the assembly was read from, before waiting for Enter.
+            assemblyDefinition.Dispose();
 
             Console.WriteLine("补丁修改成功！备份文件为：\r\n" + backup);
 

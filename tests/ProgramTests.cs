@@ -13,8 +13,8 @@ namespace PAL6
 {
     public class ProgramTests
     {
-        // Runs the built program as its users do: in the given folder, with standard input closed.
-        private static string Run(string dir)
+        // Starts the built program as its users do: in the given folder.
+        private static Process Start(string dir)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
@@ -24,7 +24,13 @@ namespace PAL6
                 StandardOutputEncoding = Encoding.UTF8
             };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "PAL6.dll"));
-            using Process process = Process.Start(start);
+            return Process.Start(start);
+        }
+
+        // Runs the built program with standard input closed.
+        private static string Run(string dir)
+        {
+            using Process process = Start(dir);
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
@@ -92,6 +98,27 @@ namespace PAL6
             Assert.All(stores, s => Assert.Equal(OpCodes.Ldc_I4_0, s.Previous.OpCode));
             Assert.Equal(2u, CurLangue(original));
             Assert.Equal(0u, CurLangue(File.ReadAllBytes(file)));
+        }
+
+        [Fact]
+        public void BackupIsReleasedWhileWaitingForEnter()
+        {
+            string dir = NewFolder();
+            string backup = Game(dir, StandIn()) + ".Original";
+            using Process process = Start(dir);
+            string line;
+            do
+            {
+                line = process.StandardOutput.ReadLine();
+            }
+            while (line != null && line != backup);
+
+            string[] open = Directory.EnumerateFileSystemEntries($"/proc/{process.Id}/fd")
+                .Select(fd => new FileInfo(fd).LinkTarget).ToArray();
+            process.StandardInput.Close();
+            process.WaitForExit();
+            Assert.Equal(backup, line);
+            Assert.DoesNotContain(backup, open);
         }
 
         [Fact]
