@@ -142,7 +142,7 @@ namespace PAL6
 
             Console.WriteLine("补丁修改成功！备份文件为：\r\n" + backup);
 
-            string d = Console.ReadLine();
+            Console.ReadLine();
         }
     }
 }
